@@ -1,0 +1,8 @@
+namespace DaltaDor.Models.Enumerations
+{
+    public enum Architecture
+    {
+        x86,
+        x64
+    }
+}

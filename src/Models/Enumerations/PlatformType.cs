@@ -1,0 +1,7 @@
+namespace DaltaDor.Models.Enumerations
+{
+    public enum PlatformType
+    {
+        win
+    }
+}
