@@ -31,7 +31,7 @@ namespace DaltaDor.Bootstrapper.Services
                 key.SetValue("DisplayVersion", version);
                 key.SetValue("Publisher", "DaltaDor");
                 key.SetValue("InstallLocation", uninstallerFullPath);
-                key.SetValue("UninstallString", $"\"{uninstallerFullPath}\" /uninstall");
+                key.SetValue("UninstallString", $"\"{uninstallerFullPath}\" --uninstall");
                 key.SetValue("DisplayIcon", $"\"{iconFullPath}\"");
 
                 // Calcul de la taille (optionnel)
@@ -42,6 +42,14 @@ namespace DaltaDor.Bootstrapper.Services
                     // unreadable root directory, leaves the value unset.
                     key.SetValue("EstimatedSize", size / 1024);
                 }
+            }
+        }
+
+        internal static string ReadUninstallString(string productName, RegistryKey hive)
+        {
+            using (var key = hive.OpenSubKey(string.Format(uninstallKeyPathBase, productName)))
+            {
+                return key?.GetValue("UninstallString") as string;
             }
         }
 

@@ -130,7 +130,7 @@ namespace DaltaDor.Bootstrapper.Services
             return path;
         }
 
-        private static string ResolveExeInstallDir(string shortcutPath)
+        internal static string ResolveExeInstallDir(string shortcutPath)
         {
             var shell = new IWshRuntimeLibrary.WshShell();
             var link = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutPath);

@@ -17,6 +17,10 @@ public class Downloader : SoftwareClient, IDownloader {
 
 	public uint BufferSize { get; set; } = 262_144u;
 
+	public Downloader(Download download) {
+		Download = download;
+	}
+
 	public async Task LocateAsync(CancellationToken cancellationToken) {
 		Download = await PostJsonAsync<Download>(Download, "locate", cancellationToken);
 	}
