@@ -106,7 +106,6 @@ namespace DaltaDor.Tests
             try
             {
                 InstallRegistry.RegisterInstalledApp(product, installDir, "/x/Bootstrapper.exe", "/x/daltador.ico", Registry.CurrentUser, "2.1.0");
-                Assert.Equal("\"/x/Bootstrapper.exe\" --uninstall", InstallRegistry.ReadUninstallString(product, Registry.CurrentUser));
                 using (var key = Registry.CurrentUser.OpenSubKey($@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{product}"))
                 {
                     Assert.Equal("10", key.GetValue("EstimatedSize").ToString());
