@@ -93,7 +93,6 @@ namespace DaltaDor.SoftwareApiServer
             try
             {
                 var segments = request.Url.AbsolutePath.Trim('/').Split('/');
-                var file = Path.Combine(filesDir, segments.Last());
                 if (request.HttpMethod == "GET" && segments.Length == 3 && segments[0] == "packages"
                     && Enum.IsDefined(typeof(PlatformType), segments[2]) && catalog.Products.TryGetValue(segments[1], out var infos))
                 {
@@ -114,8 +113,9 @@ namespace DaltaDor.SoftwareApiServer
                 }
                 else if (request.HttpMethod == "GET" && segments.Length == 2 && segments[0] == "files" && catalog.Files.ContainsKey(segments[1]))
                 {
-                    response.ContentLength64 = new FileInfo(file).Length;
-                    using (var stream = File.OpenRead(file))
+                    var file = new FileInfo(Path.Combine(filesDir, segments[1]));
+                    response.ContentLength64 = file.Length;
+                    using (var stream = file.OpenRead())
                     {
                         stream.CopyTo(response.OutputStream);
                     }
