@@ -46,6 +46,13 @@ namespace DaltaDor.Tests
                 Thread.Sleep(100);
             }
             Assert.Contains("itrwqs.exe -a 123456 -e", home.StandInsLog);
+
+            // A package that needs no runtime installs too.
+            using var bare = new Home(port: Machine.Port + 1);
+            using var server = Machine.Serving(Machine.Port + 1, bare.At("server"),
+                @"{ ""Products"": { ""qs"": { ""Name"": ""qs"", ""Version"": ""2.1.0"", ""Deps"": {} } }, ""Files"": { ""qs-2.1.0.zip"": [ ""itrwqs.exe"" ] } }");
+            Assert.Equal(0, bare.Run("-q", asUser: true));
+            Assert.True(File.Exists(Path.Combine(bare.InstallDir, "itrwqs.exe")));
         }
 
         [Fact]
@@ -85,6 +92,10 @@ namespace DaltaDor.Tests
             var installers = Regex.Matches(home.StandInsLog, @"^tmp\w+\.exe (.*)$", RegexOptions.Multiline).Cast<Match>().Select(match => match.Groups[1].Value).ToList();
             Assert.Equal(["/norestart /quiet", $"/norestart /quiet CID={companyId} GID=ab"], installers);
             Assert.Contains($"with arguments '/norestart /quiet CID={companyId} GID=\"a\"\"b\"'", home.BootstrapperLog);
+
+            // As a user there is no Agent package without its installer: the run fails.
+            using var user = new Home("ag");
+            Assert.NotEqual(0, user.Run("-q", asUser: true));
         }
 
         [Fact]

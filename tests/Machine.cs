@@ -14,16 +14,34 @@ namespace DaltaDor.Tests
         public static readonly string Built = AppDomain.CurrentDomain.BaseDirectory;
         private readonly Process server;
 
-        public Machine()
+        public Machine() : this(Built, Port)
         {
-            server = Process.Start(new ProcessStartInfo("mono", $"SoftwareApiServer.exe {Port}")
+        }
+
+        private Machine(string dir, int port)
+        {
+            server = Process.Start(new ProcessStartInfo("mono", $"SoftwareApiServer.exe {port}")
             {
-                WorkingDirectory = Built,
+                WorkingDirectory = dir,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
             // Its first line comes once it listens.
             server.StandardOutput.ReadLine();
+        }
+
+        /// <summary>
+        /// Another server on its own port, a copy of the built one in dir, serving the catalog given.
+        /// </summary>
+        public static Machine Serving(int port, string dir, string catalog)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "packages"));
+            foreach (var file in new[] { "SoftwareApiServer.exe", "StandIn.exe", "DaltaDor.Models.dll", "Newtonsoft.Json.dll" })
+            {
+                File.Copy(Path.Combine(Built, file), Path.Combine(dir, file));
+            }
+            File.WriteAllText(Path.Combine(dir, "packages", "catalog.json"), catalog);
+            return new Machine(dir, port);
         }
 
         /// <summary>

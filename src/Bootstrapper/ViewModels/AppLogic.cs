@@ -93,7 +93,7 @@ public class AppLogic {
 		if (!string.IsNullOrWhiteSpace(displayName)) {
 			displayName = displayName.Replace(Os.Edition, string.Empty).TrimEnd();
 
-			if ((displayName.StartsWith(win10)) && int.TryParse(buildNum, out int buildNumInt) && buildNumInt > 22000) {
+			if ((displayName.StartsWith(win10)) && int.TryParse(buildNum, out int buildNumInt) && buildNumInt >= 22000) {
 				displayName = displayName.Replace(win10, win11);
 			}
 		}
@@ -149,7 +149,7 @@ public class AppLogic {
 			using var client = new SoftwareClient();
 			mainPackage = await client.ReadPackageInfosAsync(installingApp.ProductCode, installingApp.Platform, cts.Token);
 
-			PhasesCount = mainPackage.Deps.Count * 2;
+			PhasesCount = (mainPackage.Deps.Count + 1) * 2;
 			phaseLength = Convert.ToInt32(80 / PhasesCount);
 
 			CurrentPhase = 0;
@@ -256,6 +256,8 @@ public class AppLogic {
 			if (!options.IsRunningElevated && !avoidInstaller) {
 				// Install as user only succeeded with avoid installer
 				await DownloadAndDeployAsync(productCode, productName, neededVersion, true, ct);
+			} else {
+				throw;
 			}
 		}
 	}
@@ -331,8 +333,6 @@ public class AppLogic {
 			var installedVersion = new SamVer(installedVersionStr);
 			if (installedVersion >= neededVersion) {
 				Log.Debug($"[{productName}] No need to download/install {productCode}");
-
-				CurrentPhase += 2;
 				return true;
 			}
 		}
