@@ -49,8 +49,11 @@ namespace DaltaDor.SoftwareApi
 
         private static async Task<T> ReadJsonAsync<T>(HttpResponseMessage response)
         {
-            response.EnsureSuccessStatusCode();
-            return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+            using (response)
+            {
+                response.EnsureSuccessStatusCode();
+                return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+            }
         }
 
         public void Dispose()

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Security;
+using System.Security.Claims;
 using System.Security.Principal;
 
 namespace DaltaDor.Bootstrapper.Extensions
@@ -29,16 +30,16 @@ namespace DaltaDor.Bootstrapper.Extensions
         /// <returns>True if the principal has administrator privileges; otherwise, false.</returns>
         internal static bool IsAdministrator(this WindowsPrincipal principal)
         {
-            // Only claim values are compared against the built-in Administrators SID, ignoring
-            // case and claim type. A SecurityException while reading claims yields false, and
-            // other exceptions propagate.
+            // Only group SID claims are compared against the built-in Administrators SID, ignoring
+            // case, so a deny-only one does not count. A SecurityException while reading claims
+            // yields false, and other exceptions propagate.
             try
             {
                 // Construit le SID d'administrateur local
                 var adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, domainSid: null);
 
                 // Vérifie si des claims contiennent le SID d'admin (y compris via groupes imbriqués)
-                return principal.UserClaims.Any(c => c.Value.Equals(adminSid.Value, StringComparison.InvariantCultureIgnoreCase));
+                return principal.UserClaims.Any(c => c.Type == ClaimTypes.GroupSid && c.Value.Equals(adminSid.Value, StringComparison.InvariantCultureIgnoreCase));
             }
             catch (SecurityException)
             {

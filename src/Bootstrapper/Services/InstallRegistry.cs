@@ -30,7 +30,7 @@ namespace DaltaDor.Bootstrapper.Services
                 key.SetValue("DisplayName", displayName);
                 key.SetValue("DisplayVersion", version);
                 key.SetValue("Publisher", "DaltaDor");
-                key.SetValue("InstallLocation", uninstallerFullPath);
+                key.SetValue("InstallLocation", installDir);
                 key.SetValue("UninstallString", $"\"{uninstallerFullPath}\" --uninstall");
                 key.SetValue("DisplayIcon", $"\"{iconFullPath}\"");
 
@@ -40,7 +40,7 @@ namespace DaltaDor.Bootstrapper.Services
                 {
                     // Stored in KiB, e.g. 5,242,880 bytes gives 5120. A size of 0, including an
                     // unreadable root directory, leaves the value unset.
-                    key.SetValue("EstimatedSize", size / 1024);
+                    key.SetValue("EstimatedSize", (int)(size / 1024), RegistryValueKind.DWord);
                 }
             }
         }

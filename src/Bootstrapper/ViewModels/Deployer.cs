@@ -43,7 +43,7 @@ internal class Deployer {
 			runner = ExeLauncher.StartAndWaitAsync(exeStartInfo);
 		}
 		else {
-			Log.Error("Expected installer with .msi or .exe extension ({fileToDeploy})");
+			Log.Error("Expected installer with .msi or .exe extension ({fileToDeploy})", fileToDeploy);
 			return;
 		}
 
@@ -218,7 +218,9 @@ internal class Deployer {
 		Log.Debug($"Executing powershell : '{psi.FileName} {psargs}'");
 
 		using var process = Process.Start(psi);
-		process.WaitForExit();
+		if (!await Task.Run(() => process.WaitForExit((int)timeout.TotalMilliseconds))) {
+			throw new TimeoutException($"Deployment timed out after {timeout.TotalSeconds}s");
+		}
 		if (process.ExitCode != 0) {
 			throw new InvalidOperationException($"L'installation de .Net côté user a échoué avec le code de sortie {process.ExitCode}.");
 		}

@@ -31,7 +31,7 @@ public class Downloader : SoftwareClient, IDownloader {
 		}
 
 		// Use HttpClient to download the file
-		var response = await HttpClient.GetAsync(Download.Uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+		using var response = await HttpClient.GetAsync(Download.Uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 		response.EnsureSuccessStatusCode();
 
 		// Get the total size of the file (may be null if server doesn't provide it)
