@@ -16,8 +16,8 @@ namespace DaltaDor
         /// </summary>
         public static string UserQsProgramDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DaltaDor", "QuickSupport");
 
-        public static string UserStartMenuShorcutsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), startMenuPrograms);
+        public static string UserStartMenuShortcutsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), startMenuPrograms);
 
-        public static string MachineStartMenuShorcutsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), startMenuPrograms);
+        public static string MachineStartMenuShortcutsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), startMenuPrograms);
     }
 }

@@ -12,7 +12,7 @@ namespace DaltaDor.Bootstrapper.Services
     /// </summary>
     internal static class Cleaning
     {
-        private static readonly string[] userShortcutDirs = [Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppPaths.UserStartMenuShorcutsDir];
+        private static readonly string[] userShortcutDirs = [Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), AppPaths.UserStartMenuShortcutsDir];
 
         /// <summary>
         /// Ends the running copies of the product started from exeFullPath.

@@ -22,18 +22,18 @@ namespace DaltaDor.Bootstrapper.Services
             shortcut.Save();
         }
 
-        internal static string GetInstalledFile(string shorcutFilename, string filename)
+        internal static string GetInstalledFile(string shortcutFullPath, string filename)
         {
-            return Path.Combine(GetInstalledDir(shorcutFilename), filename);
+            return Path.Combine(GetInstalledDir(shortcutFullPath), filename);
         }
 
         /// <summary>
         /// The install directory is the shortcut's working directory, not the folder of its target.
         /// Null when no shortcut is found.
         /// </summary>
-        internal static string GetInstalledDir(string shorcutFilename, bool searchMachineWideFirst = true)
+        internal static string GetInstalledDir(string shortcutFilename, bool searchMachineWideFirst = true)
         {
-            var shortcutFullPath = GetShortcutFullPath(shorcutFilename, searchMachineWideFirst);
+            var shortcutFullPath = GetShortcutFullPath(shortcutFilename, searchMachineWideFirst);
             if (File.Exists(shortcutFullPath))
             {
                 return ResolveExeInstallDir(shortcutFullPath);
@@ -46,17 +46,17 @@ namespace DaltaDor.Bootstrapper.Services
         /// The machine-wide start menu wins unless searchMachineWideFirst is false, then the user's
         /// start menu is tried. Null when neither holds the file.
         /// </summary>
-        internal static string GetShortcutFullPath(string shorcutFilename, bool searchMachineWideFirst = true)
+        internal static string GetShortcutFullPath(string shortcutFilename, bool searchMachineWideFirst = true)
         {
 
-            var shortcutFullPath = Path.Combine(AppPaths.MachineStartMenuShorcutsDir, shorcutFilename);
+            var shortcutFullPath = Path.Combine(AppPaths.MachineStartMenuShortcutsDir, shortcutFilename);
             if (searchMachineWideFirst && File.Exists(shortcutFullPath))
             {
                 return shortcutFullPath;
             }
 
             // search in user session
-            shortcutFullPath = Path.Combine(AppPaths.UserStartMenuShorcutsDir, shorcutFilename);
+            shortcutFullPath = Path.Combine(AppPaths.UserStartMenuShortcutsDir, shortcutFilename);
             if (File.Exists(shortcutFullPath))
             {
                 return shortcutFullPath;
@@ -140,11 +140,11 @@ namespace DaltaDor.Bootstrapper.Services
         /// <summary>
         /// Does nothing when the file is absent.
         /// </summary>
-        internal static void Delete(string shorcutFilename)
+        internal static void Delete(string shortcutFullPath)
         {
-            if (File.Exists(shorcutFilename))
+            if (File.Exists(shortcutFullPath))
             {
-                File.Delete(shorcutFilename);
+                File.Delete(shortcutFullPath);
             }
         }
     }

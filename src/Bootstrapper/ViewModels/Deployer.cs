@@ -141,7 +141,7 @@ internal class Deployer {
 
 			if (!token.IsCancellationRequested) {
 				Shortcuts.Create(exeFullPath, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), shortcutFilename);
-				Shortcuts.Create(exeFullPath, AppPaths.UserStartMenuShorcutsDir, shortcutFilename);
+				Shortcuts.Create(exeFullPath, AppPaths.UserStartMenuShortcutsDir, shortcutFilename);
 			}
 		} finally {
 			// Copy self to the installation folder.
