@@ -43,10 +43,10 @@ namespace DaltaDor.Bootstrapper.Services
                 return null;
             }
 
-            var exeFullPath = Shortcuts.GetInstalledFile(shortcutFullPath, dllFilename);
-            if (string.IsNullOrWhiteSpace(exeFullPath) || !File.Exists(exeFullPath))
+            var dllFullPath = Shortcuts.GetInstalledFile(shortcutFullPath, dllFilename);
+            if (string.IsNullOrWhiteSpace(dllFullPath) || !File.Exists(dllFullPath))
             {
-                Log.Debug($"[{productCode}] Exe file '{exeFullPath}' not found.");
+                Log.Debug($"[{productCode}] Exe file '{dllFullPath}' not found.");
                 return null;
             }
 
@@ -57,7 +57,7 @@ namespace DaltaDor.Bootstrapper.Services
                     X509Certificate2 signCert = null;
                     try
                     {
-                        signCert = new X509Certificate2(X509Certificate.CreateFromSignedFile(exeFullPath));
+                        signCert = new X509Certificate2(X509Certificate.CreateFromSignedFile(dllFullPath));
                     }
                     catch
                     {
@@ -74,8 +74,7 @@ namespace DaltaDor.Bootstrapper.Services
                     }
                 }
 
-                var version = FileVersionInfo.GetVersionInfo(exeFullPath).ToVersionString();
-                return version;
+                return FileVersionInfo.GetVersionInfo(dllFullPath).ToVersionString();
             }
             catch
             {
@@ -158,9 +157,8 @@ namespace DaltaDor.Bootstrapper.Services
                         .Where(parts => parts.Length >= 2)
                         .Select(parts => parts[1])
                         .Where(v => !string.IsNullOrWhiteSpace(v))
-                        .Select(v => (Version)(Version.TryParse(v, out var parsed) ? parsed : null))
+                        .Select(v => Version.TryParse(v, out var parsed) ? parsed : null)
                         .Where(v => v != null)
-                        .Cast<Version>()
                         .ToList();
 
                     if (versionsInstalled.Count == 0)
@@ -205,8 +203,7 @@ namespace DaltaDor.Bootstrapper.Services
                             {
                                 // Every "v" is removed, e.g. "v14.38.33130.00" becomes
                                 // "14.38.33130.00".
-                                var versionClean = versionVal.ToString().Replace("v", string.Empty);
-                                return versionClean;
+                                return versionVal.ToString().Replace("v", string.Empty);
                             }
                         }
                     }
@@ -229,10 +226,7 @@ namespace DaltaDor.Bootstrapper.Services
             var filepath = Path.Combine(installedDir, vcRuntime140Dll);
             if (!File.Exists(filepath)) return null;
 
-            var versionInfo = FileVersionInfo.GetVersionInfo(filepath);
-            var version = versionInfo.ToVersionString();
-
-            return version;
+            return FileVersionInfo.GetVersionInfo(filepath).ToVersionString();
         }
 
         /// <summary>
@@ -283,10 +277,7 @@ namespace DaltaDor.Bootstrapper.Services
                 return null;
             }
 
-            var versionInfo = FileVersionInfo.GetVersionInfo(ucrtFullFilePath);
-            var version = versionInfo.ToVersionString();
-
-            return version;
+            return FileVersionInfo.GetVersionInfo(ucrtFullFilePath).ToVersionString();
         }
     }
 }
