@@ -150,7 +150,7 @@ public class AppLogic {
 			mainPackage = await client.ReadPackageInfosAsync(installingApp.ProductCode, installingApp.Platform, cts.Token);
 
 			PhasesCount = (mainPackage.Deps.Count + 1) * 2;
-			phaseLength = Convert.ToInt32(80 / PhasesCount);
+			phaseLength = 80 / PhasesCount;
 
 			CurrentPhase = 0;
 			view.TotalPercent = globalProgressMargin;
@@ -168,7 +168,7 @@ public class AppLogic {
 				if (File.Exists(shortcut)) {
 					var args = new List<string>();
 					if (options.AccessId > 100000) {
-						args.AddRange([$"-a", options.AccessId.ToString()]);
+						args.AddRange(["-a", options.AccessId.ToString()]);
 					}
 
 					if (options.IsElevating) {
@@ -230,8 +230,8 @@ public class AppLogic {
 
 	private async Task VerifyAndDeployAsync(string productCode, string productName, SamVer neededVersion, CancellationToken ct) {
 		Log.Information($"[{productName}] Searching installed version");
-		var alreadyInstalled = AlreadyInstalled.InstalledVersion(productCode, architecture, installingApp.ShortcutFilename, options.IsRunningElevated);
-		if (!IsAlreadyInstalled(productCode, productName, alreadyInstalled, neededVersion) || (productCode == "vcr" && ucrtIsNeeded && options.IsRunningElevated)) {
+		var installedVersion = AlreadyInstalled.InstalledVersion(productCode, architecture, installingApp.ShortcutFilename, options.IsRunningElevated);
+		if (!IsAlreadyInstalled(productCode, productName, installedVersion, neededVersion) || (productCode == "vcr" && ucrtIsNeeded && options.IsRunningElevated)) {
 			if (productCode == "ucrt" && options.IsRunningElevated) {
 				ucrtIsNeeded = true;
 				currentPhase += 2;
@@ -240,7 +240,7 @@ public class AppLogic {
 			}
 		}
 		else {
-			Log.Information($"[{productName}] Version {alreadyInstalled} is already installed");
+			Log.Information($"[{productName}] Version {installedVersion} is already installed");
 			currentPhase += 2;
 		}
 	}
@@ -296,18 +296,18 @@ public class AppLogic {
 			view.UserMessage = $"{DisplayName("qs")} : {Languages.Uninstalling}...";
 
 			var qsProgramDir = AppPaths.UserQsProgramDir;
-			DaltaDor.Bootstrapper.Services.Cleaning.RemoveUserInstallExceptFolder(qsProgramDir, installingApp.ExeFilename, installingApp.ShortcutFilename);
+			Cleaning.RemoveUserInstallExceptFolder(qsProgramDir, installingApp.ExeFilename, installingApp.ShortcutFilename);
 			view.TotalPercent = 25;
 
 			view.UserMessage = $"{DisplayName("net")} : {Languages.Uninstalling}...";
-			DaltaDor.Bootstrapper.Services.Cleaning.RemoveUserDotnet();
+			Cleaning.RemoveUserDotnet();
 			view.TotalPercent = 50;
 
 			view.UserMessage = $"{Languages.Uninstalling}...";
-			DaltaDor.Bootstrapper.Services.Cleaning.RemoveUserRegistryEntries(installingApp.ProductName);
+			Cleaning.RemoveUserRegistryEntries(installingApp.ProductName);
 			view.TotalPercent = 75;
 
-			DaltaDor.Bootstrapper.Services.Cleaning.RemoveUserInstallFolder(qsProgramDir);
+			Cleaning.RemoveUserInstallFolder(qsProgramDir);
 		}
 
 		view.TotalPercent = 100;

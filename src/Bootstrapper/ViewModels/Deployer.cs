@@ -88,7 +88,7 @@ internal class Deployer {
 		}
 	}
 
-	internal async Task DeployZipAsync(string dependencyCode, InstallingApp installingApp, bool isRunningElevated, string fileToDeploy, string version, CancellationToken token) {
+	internal async Task DeployZipAsync(string productCode, InstallingApp installingApp, bool isRunningElevated, string fileToDeploy, string version, CancellationToken token) {
 		if (installingApp.UserProfileInstallDir == null || string.IsNullOrWhiteSpace(installingApp.UserProfileInstallDir)) {
 			var errStr = $"Le dossier d'installation pour le format Zip dans le profil utilisateur n'est pas défini : '{installingApp.UserProfileInstallDir}'";
 			Log.Error(errStr);
@@ -99,7 +99,7 @@ internal class Deployer {
 		var progressCte = new CancellationTokenSource(timeout);
 
 		try {
-			switch (dependencyCode) {
+			switch (productCode) {
 				case "qs":
 					await InstallAppZipWithUninstall(installingApp.ProductName, installingApp.UserProfileInstallDir, fileToDeploy, installingApp.ShortcutFilename,
 						isRunningElevated, installingApp.ExeFilename, version, token);
@@ -109,7 +109,7 @@ internal class Deployer {
 					await InstallZipDepToAppDirInstall(installingApp.UserProfileInstallDir, fileToDeploy, token);
 					return;
 				default:
-					throw new NotImplementedException($"Not handled product code '{dependencyCode}'");
+					throw new NotImplementedException($"Not handled product code '{productCode}'");
 			}
 		} finally {
 			progressCte.Cancel();

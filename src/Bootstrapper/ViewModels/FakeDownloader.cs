@@ -28,7 +28,7 @@ internal class FakeDownloader : IDownloader {
 	public async Task DownloadAsync(string filePath, CancellationToken cancellationToken) {
 		foreach (var tenpart in Enumerable.Range(1, 10)) {
 			await Task.Delay(500);
-			DownloadProgress?.Invoke(Convert.ToByte((int)(tenpart * 10)));
+			DownloadProgress?.Invoke(Convert.ToByte(tenpart * 10));
 		}
 	}
 
