@@ -1,6 +1,5 @@
 using DaltaDor.Bootstrapper.Models;
 using System;
-using System.Diagnostics;
 using System.Threading.Tasks;
 
 namespace DaltaDor.Bootstrapper.Services
@@ -13,11 +12,7 @@ namespace DaltaDor.Bootstrapper.Services
         internal static Task<int> StartAndWaitAsync(string msiFile, BsOptions options, TimeSpan timeout)
         {
             var display = options.Quiet ? "/quiet" : "/passive";
-            var startInfo = new ProcessStartInfo("msiexec.exe", $"/i \"{msiFile}\" /norestart {display}")
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true
-            };
+            var startInfo = Launcher.PrepareExeInstall("msiexec.exe", $"/i \"{msiFile}\" /norestart {display}");
             return ExeLauncher.StartAndWaitAsync(startInfo, (int)timeout.TotalMilliseconds);
         }
     }
